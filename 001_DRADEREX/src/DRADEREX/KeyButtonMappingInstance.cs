@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows;
-using SharpDX.XInput;
 
 namespace DRADEREX
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
@@ -207,7 +207,7 @@ namespace F86F
 			// Only the gun range control accepts an axis. Returning false leaves the overlay text
 			// unchanged.
 			if (!set_gun_range) { return false; }
-			return gun_range_mapping.AddAxis(DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceGuid, AN, DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Axes[AN].Name);
+			return gun_range_mapping.AddAxis(DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceGuid, AN, DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Axes[AN].Name);
         }
 
         private bool add_key(System.Windows.Input.Key key)
@@ -226,10 +226,10 @@ namespace F86F
         /// </summary>
         private bool add_joystick_event(int JSID, int BID, bool pressed)
         {
-			if (set_electrical_cage) { return electrical_cage_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
-			if (set_gun_range_decrease) { return gun_range_decrease_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
-			if (set_gun_range_increase) { return gun_range_increase_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
-			if (set_radar_reject) { return radar_reject_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Js.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
+			if (set_electrical_cage) { return electrical_cage_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
+			if (set_gun_range_decrease) { return gun_range_decrease_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
+			if (set_gun_range_increase) { return gun_range_increase_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
+			if (set_radar_reject) { return radar_reject_mapping.AddEvent(DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceGuid, BID, DRADEREX.InputMappingSystem.Joysticks[JSID].Device.Information.InstanceName, DRADEREX.InputMappingSystem.Joysticks[JSID].Buttons[BID].Name); }
 			return false;
         }
 
