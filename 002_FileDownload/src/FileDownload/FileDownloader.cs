@@ -53,8 +53,9 @@ namespace FileDownload
                     request.AddRange(received);
                 }
                 var response = request.GetResponse();
-                // The full size is the bytes still to come plus the bytes already on disk. For
-                // example, 3000 bytes on disk plus a ContentLength of 7000 gives a total of 10000.
+                // When the server sends only the rest, the full size is the bytes still to come
+                // plus the bytes already on disk. For example, 3000 bytes on disk plus a
+                // ContentLength of 7000 gives a total of 10000.
                 var total = response.ContentLength + received;
                 // The server must advertise byte ranges before the existing bytes are kept. The
                 // comparison ignores case, and a missing header counts as no support.
@@ -67,8 +68,9 @@ namespace FileDownload
                         output.Seek(0, System.IO.SeekOrigin.End);
                     }
                     else {
-                        // Without range support the server sends the whole file, so progress
-                        // counts again from zero.
+                        // Without range support the server sends the whole file, so the total is
+                        // its length alone and progress counts again from zero.
+                        total -= received;
                         received = 0;
                     }
                     using (var input = response.GetResponseStream()) {
@@ -96,9 +98,9 @@ namespace FileDownload
                     output.Flush();
                     output.Close();
                 }
-                // A paused download whose file is shorter than total has that file deleted here,
-                // and progress goes back to 0.
-                if (state == DownloadState.Paused) {
+                // A cancelled download whose file is shorter than total has that file deleted
+                // here, and progress goes back to 0. A paused one keeps its file for Resume.
+                if (state == DownloadState.Cancelled) {
                     if (received < total && File.Exists(filePath))
                         File.Delete(filePath);
                     progressPercent = 0;
