@@ -61,6 +61,7 @@ namespace FileDownload
                 // comparison ignores case, and a missing header counts as no support.
                 var acceptsRanges = string.Compare(response.Headers["Accept-Ranges"], "bytes", true) == 0;
                 byte[] buffer = new byte[1024];
+                using (response)
                 using (var output = File.OpenWrite(filePath)) {
                     if (acceptsRanges) {
                         // Appending after the existing bytes matches the range that was requested
@@ -86,8 +87,9 @@ namespace FileDownload
                             int percent = (int)(((double)received / (double)total) * 100);
                             if (percent != progressPercent) {
                                 progressPercent = percent;
-                                if (progressChanged != null) {
-                                    progressChanged(this, percent);
+                                var progressHandler = progressChanged;
+                                if (progressHandler != null) {
+                                    progressHandler(this, percent);
                                 }
                             }
                             read = input.Read(buffer, 0, buffer.Length);
@@ -107,39 +109,43 @@ namespace FileDownload
                 }
                 // Pause takes priority over completion. A paused run always reports Paused, even
                 // if every byte had already arrived.
-                if (statusChanged != null) {
+                var statusHandler = statusChanged;
+                if (statusHandler != null) {
                     if (state == DownloadState.Paused) {
-                        statusChanged(this, StatusCode.Paused);
+                        statusHandler(this, StatusCode.Paused);
                     }
                     else if (received >= total) {
                         // A total of 0, such as an empty body with nothing on disk, is reported as
                         // Failed rather than Completed.
                         if (total > 0) {
-                            statusChanged(this, StatusCode.Completed);
+                            statusHandler(this, StatusCode.Completed);
                         }
                         else {
-                            statusChanged(this, StatusCode.Failed);
+                            statusHandler(this, StatusCode.Failed);
                         }
                     }
                     else if (state == DownloadState.Cancelled) {
-                        statusChanged(this, StatusCode.Cancelled);
+                        statusHandler(this, StatusCode.Cancelled);
                     }
                 }
             }
             catch (System.IO.IOException ioException) {
                 System.Diagnostics.Debugger.Log(0, "FileDownloadLibrary:IOException", ioException.ToString());
-                if (statusChanged != null) {
-                    statusChanged(this, StatusCode.Failed);
+                var statusHandler = statusChanged;
+                if (statusHandler != null) {
+                    statusHandler(this, StatusCode.Failed);
                 }
             } catch (System.Net.WebException webException) {
                 System.Diagnostics.Debugger.Log(0, "FileDownloadLibrary:WebException", webException.ToString());
-                if (statusChanged != null) {
-                    statusChanged(this, StatusCode.Failed);
+                var statusHandler = statusChanged;
+                if (statusHandler != null) {
+                    statusHandler(this, StatusCode.Failed);
                 }
             } catch (Exception exception) {
                 System.Diagnostics.Debugger.Log(0, "FileDownloadLibrary:Exception", exception.ToString());
-                if (statusChanged != null) {
-                    statusChanged(this, StatusCode.Failed);
+                var statusHandler = statusChanged;
+                if (statusHandler != null) {
+                    statusHandler(this, StatusCode.Failed);
                 }
             }
         }
@@ -155,12 +161,13 @@ namespace FileDownload
             // The state must be Downloading before the thread starts. Otherwise the loop could see
             // the previous Paused or Cancelled state and stop at once.
             state = DownloadState.Downloading;
-            if (statusChanged != null) {
+            var statusHandler = statusChanged;
+            if (statusHandler != null) {
                 if (resumed) {
-                    statusChanged(this, StatusCode.Resumed);
+                    statusHandler(this, StatusCode.Resumed);
                 }
                 else {
-                    statusChanged(this, StatusCode.Started);
+                    statusHandler(this, StatusCode.Started);
                 }
             }
             downloadThread.Start();
