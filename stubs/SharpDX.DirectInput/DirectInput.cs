@@ -109,7 +109,7 @@ namespace SharpDX.DirectInput
 
         public DeviceInstance Information { get { return controller.Information; } }
         public DeviceProperties Properties { get; private set; }
-        public bool IsDisposed { get { return false; } }
+        public bool IsDisposed { get; private set; }
 
         public void Acquire()
         {
@@ -119,6 +119,12 @@ namespace SharpDX.DirectInput
         public void Unacquire()
         {
             acquired = false;
+        }
+
+        public void Dispose()
+        {
+            acquired = false;
+            IsDisposed = true;
         }
 
         public IList<DeviceObjectInstance> GetObjects()

@@ -548,6 +548,11 @@ namespace DRADEREX
                 endjsthread = false;
             }
 
+            foreach (JoystickObject joystick in Joysticks)
+            {
+                joystick.Device.Unacquire();
+                joystick.Device.Dispose();
+            }
             Joysticks.Clear();
 
             if (directinput != null)
