@@ -71,8 +71,7 @@ namespace DRADEREX
 
                         if (Atoms[3].StartsWith("^", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            String AxisData = Atoms[3].Substring(1);
-                            AxisName = AxisData;
+                            AxisName = Atoms[3].Substring(1);
                             Reverse = true;
                         }
                         else

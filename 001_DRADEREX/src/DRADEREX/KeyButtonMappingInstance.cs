@@ -96,9 +96,8 @@ namespace DRADEREX
                 else if (Mode == MappingMode.MappingMode_Joystick)
                 {
                     // GUID in "B" form, for example "{...}", which Guid.TryParse reads back.
-                    String Rtn = "button:" + JoystickName.Replace(",", "VK_COMMA") + "," + ButtonName.Replace(",", "VK_COMMA") + "," +
+                    return "button:" + JoystickName.Replace(",", "VK_COMMA") + "," + ButtonName.Replace(",", "VK_COMMA") + "," +
                     InstanceGuid.ToString("B") + "," + ButtonID.ToString();
-                    return Rtn;
                 }
             }
             return "";
