@@ -84,7 +84,7 @@ namespace FileDownload
                             // The value is truncated, not rounded. For example, 2560 of 10000
                             // bytes gives 25. The callback fires only when the whole percent
                             // changes.
-                            int percent = (int)(((double)received / (double)total) * 100);
+                            int percent = (int)(((double)received / total) * 100);
                             if (percent != progressPercent) {
                                 progressPercent = percent;
                                 var progressHandler = progressChanged;
