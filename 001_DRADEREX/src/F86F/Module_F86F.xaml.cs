@@ -27,7 +27,7 @@ namespace F86F
         delegate void del_void_int_int_bool(int arg1, int arg2, bool arg3);
         /// <summary>
         /// The parameter types must match JoystickAxisEvent, because the Dispatcher.Invoke call
-        /// above passes its arguments through this delegate.
+        /// below passes its arguments through this delegate.
         /// </summary>
         private delegate void del_void_int_string_int(int arg1, string arg2, int arg3);
 
